@@ -90,10 +90,10 @@ namespace ShareFix.Core
             foreach (ServiceSnapshot s in backup.Services)
             {
                 string mode;
-                // Only codes 2, 3 and 4 are mapped explicitly. Any other stored value is restored
-                // as auto.
+                // Codes 1 to 4 are mapped explicitly. Any other stored value is restored as auto.
                 switch (s.StartMode)
                 {
+                    case 1: mode = "system"; break;
                     case 2: mode = "auto"; break;
                     case 3: mode = "manual"; break;
                     case 4: mode = "disabled"; break;

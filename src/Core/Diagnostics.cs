@@ -249,7 +249,7 @@ namespace ShareFix.Core
             }
             // Only Automatic passes. Manual, Disabled and any other start mode are reported as
             // Fail even if the service is currently running.
-            if (s.StartMode == ServiceStartMode.Automatic)
+            if (s.StartMode == (int)ServiceStartMode.Automatic)
             {
                 return Item(CatService, "Server 服务启动类型", CheckOutcome.Ok, s.StartModeText, "开机自动启动，正常。", null);
             }
@@ -282,7 +282,7 @@ namespace ShareFix.Core
             }
             // Healthy requires both an Automatic start mode and a running state; a running service
             // set to Manual still fails.
-            var healthy = ws.StartMode == ServiceStartMode.Automatic && ws.Running;
+            var healthy = ws.StartMode == (int)ServiceStartMode.Automatic && ws.Running;
             var current = ws.StartModeText + " / " + ws.StatusText;
             if (healthy)
             {
@@ -682,7 +682,7 @@ namespace ShareFix.Core
                     "系统没有打印服务，无法共享打印机。", "修复打印共享");
             }
             // Like Workstation, Spooler must both start automatically and be running to pass.
-            var healthy = s.StartMode == ServiceStartMode.Automatic && s.Running;
+            var healthy = s.StartMode == (int)ServiceStartMode.Automatic && s.Running;
             var current = s.StartModeText + " / " + s.StatusText;
             if (healthy)
             {

@@ -93,10 +93,14 @@ namespace ShareFix.Core
             return info;
         }
 
-        // sc.exe 的写法："auto" / "delayed-auto" / "demand" / "disabled"。
+        // sc.exe 的写法："system" / "auto" / "delayed-auto" / "demand" / "disabled"。
         // "manual" 映射为 sc 认可的 "demand"。
         public static string ToScStart(string mode)
         {
+            if (string.Equals(mode, "system", StringComparison.OrdinalIgnoreCase))
+            {
+                return "system";
+            }
             if (string.Equals(mode, "auto", StringComparison.OrdinalIgnoreCase))
             {
                 return "auto";
