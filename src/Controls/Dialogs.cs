@@ -58,6 +58,7 @@ namespace ShareFix.Controls
                 close.SetBounds(544, 412, 84, 32);
                 form.Controls.AddRange(new Control[] { box, close });
                 form.CancelButton = close;
+                form.ActiveControl = close;
                 form.ShowDialog(owner);
             }
         }

@@ -42,7 +42,7 @@ namespace ShareFix.Pages
                 RowCount = 3,
                 Padding = new Padding(14, 8, 14, 10),
             };
-            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 46));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
@@ -100,6 +100,7 @@ namespace ShareFix.Pages
                     });
                 });
                 ShowReport(report);
+                _shell.SetStatus(report.OverallText);
             }
             catch (Exception ex)
             {
@@ -134,7 +135,6 @@ namespace ShareFix.Pages
             _summary.Text = report.OverallText + "（正常 " + report.OkCount + " · 提醒 " + report.WarnCount
                 + " · 异常 " + report.FailCount + " · 信息 " + report.InfoCount + "，" + report.Time.ToString("HH:mm:ss") + "）";
             _summary.ForeColor = report.FailCount > 0 ? Theme.Danger : (report.WarnCount > 0 ? Theme.WarningText : Theme.Success);
-            _shell.SetStatus(report.OverallText);
         }
     }
 }

@@ -90,7 +90,7 @@ namespace WinHost
             return map;
         }
 
-        private static int Fail(string text, int code)
+        private static int Print(string text, int code)
         {
             Console.WriteLine(text);
             return code;
@@ -98,7 +98,7 @@ namespace WinHost
 
         private static int NetError(int message, string text)
         {
-            return Fail(text + Environment.NewLine + Environment.NewLine + "More help is available by typing NET HELPMSG " + message + ".", 2);
+            return Print(text + Environment.NewLine + Environment.NewLine + "More help is available by typing NET HELPMSG " + message + ".", 2);
         }
 
         // -- sc --
@@ -115,24 +115,24 @@ namespace WinHost
             {
                 int start;
                 if (!StartCodes.TryGetValue(Option(a, "start=") ?? string.Empty, out start))
-                    return Fail("DESCRIPTION:\n        Modifies a service entry in the registry and Service Database.\nUSAGE:\n        sc <server> config [service name] <option1> <option2>...", 1639);
+                    return Print("DESCRIPTION:\n        Modifies a service entry in the registry and Service Database.\nUSAGE:\n        sc <server> config [service name] <option1> <option2>...", 1639);
                 if (!Machine.StartType(name).HasValue)
-                    return Fail("[SC] OpenService FAILED 1060:\n\nThe specified service does not exist as an installed service.", 1060);
+                    return Print("[SC] OpenService FAILED 1060:\n\nThe specified service does not exist as an installed service.", 1060);
                 Machine.WriteDword(Machine.ServicesKey + name, "Start", start);
                 Machine.WriteDword(Machine.ServicesKey + name, "DelayedAutostart", Is(Option(a, "start="), "delayed-auto") ? 1 : 0);
-                return Fail("[SC] ChangeServiceConfig SUCCESS", 0);
+                return Print("[SC] ChangeServiceConfig SUCCESS", 0);
             }
             if (Starts(a, "start"))
             {
                 switch (Machine.StartService(name))
                 {
-                    case 0: return Fail("\nSERVICE_NAME: " + name + "\n        STATE              : 4  RUNNING", 0);
-                    case 1060: return Fail("[SC] OpenService FAILED 1060:\n\nThe specified service does not exist as an installed service.", 1060);
-                    case 1058: return Fail("[SC] StartService FAILED 1058:\n\nThe service cannot be started, either because it is disabled or because it has no enabled devices associated with it.", 1058);
-                    default: return Fail("[SC] StartService FAILED 1056:\n\nAn instance of the service is already running.", 1056);
+                    case 0: return Print("\nSERVICE_NAME: " + name + "\n        STATE              : 4  RUNNING", 0);
+                    case 1060: return Print("[SC] OpenService FAILED 1060:\n\nThe specified service does not exist as an installed service.", 1060);
+                    case 1058: return Print("[SC] StartService FAILED 1058:\n\nThe service cannot be started, either because it is disabled or because it has no enabled devices associated with it.", 1058);
+                    default: return Print("[SC] StartService FAILED 1056:\n\nAn instance of the service is already running.", 1056);
                 }
             }
-            return Fail("ERROR:  Unrecognized command", 1);
+            return Print("ERROR:  Unrecognized command", 1);
         }
 
         // -- net --
@@ -148,7 +148,7 @@ namespace WinHost
                 if (active != null) user[1] = Is(active, "no") ? "1" : "0";
                 else user[3] = a[2];
                 Machine.Save("users.txt", users);
-                return Fail(Done, 0);
+                return Print(Done, 0);
             }
             if (Starts(a, "share") && a.Length >= 2)
             {
@@ -161,7 +161,7 @@ namespace WinHost
                     if (existing == null) return NetError(2310, "This shared resource does not exist.");
                     shares.Remove(existing);
                     Machine.Save("shares.txt", shares);
-                    return Fail(name + " was deleted successfully.", 0);
+                    return Print(name + " was deleted successfully.", 0);
                 }
                 if (eq > 0)
                 {
@@ -170,41 +170,41 @@ namespace WinHost
                     if (!Directory.Exists(path)) return NetError(2116, "The device or directory does not exist.");
                     shares.Add(new[] { name, path, "0", string.Empty, Option(a, "/grant:") ?? "Everyone,READ" });
                     Machine.Save("shares.txt", shares);
-                    return Fail(name + " was shared successfully.", 0);
+                    return Print(name + " was shared successfully.", 0);
                 }
             }
             if (Starts(a, "use"))
             {
                 List<string[]> connections = Machine.Rows("connections.txt");
-                if (connections.Count == 0) return Fail((a.Length == 1 ? "New connections will be remembered.\n\n" : string.Empty) + "There are no entries in the list.", 0);
+                if (connections.Count == 0) return Print((a.Length == 1 ? "New connections will be remembered.\n\n" : string.Empty) + "There are no entries in the list.", 0);
                 var table = new StringBuilder("Status       Local     Remote                    Network\n\n" + new string('-', 79) + "\n");
                 foreach (string[] c in connections) table.AppendLine(("OK").PadRight(13) + c[0].PadRight(10) + c[1].PadRight(26) + "Microsoft Windows Network");
                 if (Has(a, "/delete"))
                 {
                     Machine.Save("connections.txt", new string[0][]);
-                    return Fail("You have these remote connections:\n\n" + table + "Continuing will cancel the connections.\n\n" + Done, 0);
+                    return Print("You have these remote connections:\n\n" + table + "Continuing will cancel the connections.\n\n" + Done, 0);
                 }
-                return Fail("New connections will be remembered.\n\n\n" + table + Done, 0);
+                return Print("New connections will be remembered.\n\n\n" + table + Done, 0);
             }
             if (Starts(a, "config", "server"))
             {
                 string hidden = Option(a, "/hidden:");
                 if (hidden != null) Machine.SetSetting("server.hidden", hidden.ToLowerInvariant());
-                return Fail(Done, 0);
+                return Print(Done, 0);
             }
             if (Starts(a, "view") && a.Length >= 2)
             {
                 string host = a[1].TrimStart('\\');
-                if (!Machine.IsThisMachine(host)) return Fail("System error 53 has occurred.\n\nThe network path was not found.\n", 2);
-                if (!Machine.IsRunning("LanmanServer")) return Fail("System error 2114 has occurred.\n\nThe Server service is not started.\n", 2);
+                if (!Machine.IsThisMachine(host)) return Print("System error 53 has occurred.\n\nThe network path was not found.\n", 2);
+                if (!Machine.IsRunning("LanmanServer")) return Print("System error 2114 has occurred.\n\nThe Server service is not started.\n", 2);
                 var list = new StringBuilder("Shared resources at \\\\" + host + "\n\n\n\nShare name  Type   Used as  Comment\n\n" + new string('-', 79) + "\n");
                 foreach (string[] s in Machine.Rows("shares.txt").Where(s => !s[0].EndsWith("$", StringComparison.Ordinal)))
                     list.AppendLine(s[0].PadRight(12) + "Disk".PadRight(16) + s[3]);
                 foreach (string[] p in Machine.Rows("printers.txt").Where(p => p[4].Length > 0))
                     list.AppendLine(p[4].PadRight(12) + "Print".PadRight(16) + p[0]);
-                return Fail(list + Done, 0);
+                return Print(list + Done, 0);
             }
-            return Fail("The syntax of this command is:\n\nNET\n    [ ACCOUNTS | COMPUTER | CONFIG | CONTINUE | FILE | GROUP | HELP |\n      HELPMSG | LOCALGROUP | PAUSE | SESSION | SHARE | START |\n      STATISTICS | STOP | TIME | USE | USER | VIEW ]", 1);
+            return Print("The syntax of this command is:\n\nNET\n    [ ACCOUNTS | COMPUTER | CONFIG | CONTINUE | FILE | GROUP | HELP |\n      HELPMSG | LOCALGROUP | PAUSE | SESSION | SHARE | START |\n      STATISTICS | STOP | TIME | USE | USER | VIEW ]", 1);
         }
 
         // -- netsh --
@@ -222,12 +222,12 @@ namespace WinHost
             if (Starts(a, "advfirewall", "set", "allprofiles", "state") && a.Length > 4)
             {
                 foreach (string profile in Machine.FirewallProfiles) Machine.WriteDword(Machine.FirewallKey + profile, "EnableFirewall", Is(a[4], "on") ? 1 : 0);
-                return Fail("Ok.", 0);
+                return Print("Ok.", 0);
             }
             if (Starts(a, "advfirewall", "firewall", "show", "rule"))
             {
                 List<string[]> found = rules.Where(r => Is(r[0], p.ContainsKey("name") ? p["name"] : null) || Is(p.ContainsKey("name") ? p["name"] : null, "all")).ToList();
-                if (found.Count == 0) return Fail(NoRules, 1);
+                if (found.Count == 0) return Print(NoRules, 1);
                 var text = new StringBuilder();
                 string[] labels = { "Rule Name", "Grouping", "Enabled", "Direction", "Action", "Protocol", "LocalPort", "RemoteIP", "Profiles" };
                 foreach (string[] r in found)
@@ -239,11 +239,11 @@ namespace WinHost
                         if (i == 0) text.AppendLine(new string('-', 70));
                     }
                 }
-                return Fail(text + "Ok.", 0);
+                return Print(text + "Ok.", 0);
             }
             if (Starts(a, "advfirewall", "firewall", "add", "rule"))
             {
-                if (!p.ContainsKey("name") || !p.ContainsKey("dir") || !p.ContainsKey("action")) return Fail("A specified value is not valid.", 1);
+                if (!p.ContainsKey("name") || !p.ContainsKey("dir") || !p.ContainsKey("action")) return Print("A specified value is not valid.", 1);
                 string[] rule = Rule(p["name"], string.Empty, Is(p.ContainsKey("enable") ? p["enable"] : "yes", "no") ? "No" : "Yes",
                     p.ContainsKey("protocol") ? p["protocol"] : "Any", p.ContainsKey("localport") ? p["localport"] : "Any");
                 rule[3] = Is(p["dir"], "out") ? "Out" : "In";
@@ -252,40 +252,40 @@ namespace WinHost
                 rule[9] = p.ContainsKey("description") ? p["description"] : string.Empty;
                 rules.Add(rule);
                 Machine.Save("firewall.txt", rules);
-                return Fail("Ok.", 0);
+                return Print("Ok.", 0);
             }
             if (Starts(a, "advfirewall", "firewall", "delete", "rule"))
             {
                 int removed = rules.RemoveAll(r => p.ContainsKey("name") && Is(r[0], p["name"]));
-                if (removed == 0) return Fail(NoRules, 1);
+                if (removed == 0) return Print(NoRules, 1);
                 Machine.Save("firewall.txt", rules);
-                return Fail("\nDeleted " + removed + " rule(s).\nOk.", 0);
+                return Print("\nDeleted " + removed + " rule(s).\nOk.", 0);
             }
             if (Starts(a, "advfirewall", "firewall", "set", "rule") && p.ContainsKey("group") && p.ContainsKey("enable"))
             {
                 List<string[]> group = rules.Where(r => Is(r[1], p["group"])).ToList();
-                if (group.Count == 0) return Fail(NoRules, 1);
+                if (group.Count == 0) return Print(NoRules, 1);
                 foreach (string[] r in group) r[2] = Is(p["enable"], "yes") ? "Yes" : "No";
                 Machine.Save("firewall.txt", rules);
-                return Fail("\nUpdated " + group.Count + " rule(s).\nOk.", 0);
+                return Print("\nUpdated " + group.Count + " rule(s).\nOk.", 0);
             }
             if (a.Length == 5 && Is(a[0], "interface") && new[] { "teredo", "isatap", "6to4" }.Contains(a[1].ToLowerInvariant()) && Starts(a.Skip(2).ToArray(), "set", "state"))
             {
-                if (!new[] { "default", "disabled", "enabled", "client", "automatic" }.Contains(a[4].ToLowerInvariant())) return Fail("The parameter is incorrect.", 1);
+                if (!new[] { "default", "disabled", "enabled", "client", "automatic" }.Contains(a[4].ToLowerInvariant())) return Print("The parameter is incorrect.", 1);
                 Machine.SetSetting("interface." + a[1].ToLowerInvariant(), a[4].ToLowerInvariant());
-                return Fail("Ok.", 0);
+                return Print("Ok.", 0);
             }
             if (Starts(a, "winsock", "reset"))
             {
                 Machine.SetSetting("winsock", "reset pending restart");
-                return Fail("\nSuccessfully reset the Winsock Catalog.\nYou must restart the computer in order to complete the reset.\n", 0);
+                return Print("\nSuccessfully reset the Winsock Catalog.\nYou must restart the computer in order to complete the reset.\n", 0);
             }
             if (Starts(a, "int", "ip", "reset"))
             {
                 Machine.SetSetting("tcpip", "reset pending restart");
-                return Fail("Resetting Global, OK!\nResetting Interface, OK!\nResetting Unicast Address, OK!\nRestart the computer to complete this action.", 0);
+                return Print("Resetting Global, OK!\nResetting Interface, OK!\nResetting Unicast Address, OK!\nRestart the computer to complete this action.", 0);
             }
-            return Fail("The following command was not found: " + string.Join(" ", a) + ".", 1);
+            return Print("The following command was not found: " + string.Join(" ", a) + ".", 1);
         }
 
         // -- secedit: the policy database is Machine.PolicyDatabase --
@@ -308,11 +308,11 @@ namespace WinHost
                 if (rights) export["Privilege Rights"] = db["Privilege Rights"];
                 export["Version"] = new Dictionary<string, string> { { "signature", "\"$CHICAGO$\"" }, { "Revision", "1" } };
                 Machine.WriteInf(cfg, export, Encoding.Unicode);
-                return Fail("The task has completed successfully.\nSee log %windir%\\security\\logs\\scesrv.log for detail info.", 0);
+                return Print("The task has completed successfully.\nSee log %windir%\\security\\logs\\scesrv.log for detail info.", 0);
             }
             if (Has(a, "/configure") && cfg != null)
             {
-                if (!File.Exists(cfg)) return Fail("An extended error has occurred. Failed to configure the system.\nThe system cannot find the file specified.", 1);
+                if (!File.Exists(cfg)) return Print("An extended error has occurred. Failed to configure the system.\nThe system cannot find the file specified.", 1);
                 var inf = Machine.ReadInf(cfg, Encoding.Unicode);
                 if (policy && inf.ContainsKey("Registry Values"))
                 {
@@ -321,7 +321,7 @@ namespace WinHost
                         string[] typed = value.Value.Split(new[] { ',' }, 2);
                         int number;
                         if (!value.Key.StartsWith(@"MACHINE\", StringComparison.OrdinalIgnoreCase) || typed.Length != 2 || typed[0] != "4" || !int.TryParse(typed[1], out number))
-                            return Fail("Task is completed. Some values in the configuration are not valid.", 1);
+                            return Print("Task is completed. Some values in the configuration are not valid.", 1);
                         int slash = value.Key.LastIndexOf('\\');
                         Machine.WriteDword(value.Key.Substring("MACHINE\\".Length, slash - "MACHINE\\".Length), value.Key.Substring(slash + 1), number);
                         db["Registry Values"][value.Key] = value.Value;
@@ -332,9 +332,9 @@ namespace WinHost
                     foreach (var right in inf["Privilege Rights"]) db["Privilege Rights"][right.Key] = right.Value;
                 }
                 Machine.WriteInf(Machine.PolicyDatabase, db, Machine.Utf8);
-                return Fail("The task has completed successfully.\nSee log %windir%\\security\\logs\\scesrv.log for detail info.", 0);
+                return Print("The task has completed successfully.\nSee log %windir%\\security\\logs\\scesrv.log for detail info.", 0);
             }
-            return Fail("The parameter is incorrect.", 87);
+            return Print("The parameter is incorrect.", 87);
         }
 
         // -- rundll32 printui.dll,PrintUIEntry --
@@ -342,13 +342,13 @@ namespace WinHost
         private static int Rundll32(string[] a)
         {
             const string invalid = "Operation could not be completed (error 0x00000709). Double check the printer name and make sure that the printer is connected to the network.";
-            if (a.Length == 0 || !Is(a[0], "printui.dll,PrintUIEntry")) return Fail("Error in " + (a.Length > 0 ? a[0] : string.Empty) + "\nMissing entry.", 1);
+            if (a.Length == 0 || !Is(a[0], "printui.dll,PrintUIEntry")) return Print("Error in " + (a.Length > 0 ? a[0] : string.Empty) + "\nMissing entry.", 1);
             List<string[]> printers = Machine.Rows("printers.txt");
             string name = Option(a, "/n") ?? string.Empty;
             if (Has(a, "/Xs"))
             {
                 string[] printer = printers.FirstOrDefault(p => Is(p[0], name));
-                if (printer == null) return Fail(invalid, 1);
+                if (printer == null) return Print(invalid, 1);
                 if (Has(a, "+shared")) printer[4] = Option(a, "sharename") ?? printer[4];
                 if (Has(a, "-shared")) printer[4] = string.Empty;
                 Machine.Save("printers.txt", printers);
@@ -359,13 +359,13 @@ namespace WinHost
                 string[] unc = name.TrimStart('\\').Split(new[] { '\\' }, 2);
                 string[] shared = unc.Length == 2 && Machine.IsThisMachine(unc[0]) && Machine.IsRunning("LanmanServer")
                     ? printers.FirstOrDefault(p => p[4].Length > 0 && Is(p[4], unc[1])) : null;
-                if (shared == null) return Fail(invalid, 1);
+                if (shared == null) return Print(invalid, 1);
                 string connection = "\\\\" + unc[0] + "\\" + unc[1];
                 if (!printers.Any(p => Is(p[0], connection))) printers.Add(new[] { connection, connection, shared[2], "0", string.Empty });
                 Machine.Save("printers.txt", printers);
                 return 0;
             }
-            return Fail(invalid, 1);
+            return Print(invalid, 1);
         }
 
         // -- icacls, dism --
@@ -374,13 +374,13 @@ namespace WinHost
         {
             string path = a.Length > 0 ? a[0] : string.Empty;
             if (!Directory.Exists(path) && !File.Exists(path))
-                return Fail(path + ": The system cannot find the file specified.\nSuccessfully processed 0 files; Failed processing 1 files", 2);
+                return Print(path + ": The system cannot find the file specified.\nSuccessfully processed 0 files; Failed processing 1 files", 2);
             var items = new List<string> { path };
             if (Has(a, "/T") && Directory.Exists(path)) items.AddRange(Directory.GetFileSystemEntries(path, "*", SearchOption.AllDirectories));
             string grant = Option(a, "/grant");
             if (grant != null) Machine.Record("acl.txt", path + "|" + grant);
             foreach (string item in items) Console.WriteLine("processed file: " + item);
-            return Fail("Successfully processed " + items.Count + " files; Failed processing 0 files", 0);
+            return Print("Successfully processed " + items.Count + " files; Failed processing 0 files", 0);
         }
 
         private static int Dism(string[] a)
@@ -388,12 +388,12 @@ namespace WinHost
             Console.WriteLine("\nDeployment Image Servicing and Management tool\nVersion: 10.0.19041.844\n\nImage Version: 10.0.19045.3803\n");
             string feature = Option(a, "/featurename:");
             bool enable = Has(a, "/enable-feature");
-            if (!Has(a, "/online") || (!enable && !Has(a, "/disable-feature"))) return Fail("Error: 87\n\nThe option is unknown.", 87);
-            if (!Is(feature, "SMB1Protocol")) return Fail("Error: 0x800f080c\n\nFeature name " + feature + " is unknown.", 1);
+            if (!Has(a, "/online") || (!enable && !Has(a, "/disable-feature"))) return Print("Error: 87\n\nThe option is unknown.", 87);
+            if (!Is(feature, "SMB1Protocol")) return Print("Error: 0x800f080c\n\nFeature name " + feature + " is unknown.", 1);
             Console.WriteLine(enable ? "Enabling feature(s)" : "Disabling feature(s)");
             if (enable) File.WriteAllText(Machine.PathOf(Machine.Smb1Driver), "mrxsmb10");
             else File.Delete(Machine.PathOf(Machine.Smb1Driver));
-            return Fail("[==========================100.0%==========================]\nThe operation completed successfully.", 0);
+            return Print("[==========================100.0%==========================]\nThe operation completed successfully.", 0);
         }
 
         // -- powershell: the two NetConnectionProfile scripts --
@@ -407,23 +407,23 @@ namespace WinHost
             if (set.Success)
             {
                 string category = new[] { "Private", "Public" }.FirstOrDefault(c => Is(c, set.Groups[1].Value));
-                if (category == null) return Fail("Set-NetConnectionProfile : Cannot process argument transformation on parameter 'NetworkCategory'.", 1);
+                if (category == null) return Print("Set-NetConnectionProfile : Cannot process argument transformation on parameter 'NetworkCategory'.", 1);
                 foreach (string[] profile in profiles) profile[1] = category;
                 Machine.Save("profiles.txt", profiles);
                 return 0;
             }
             if (script.Contains("Get-NetConnectionProfile") && script.Contains("$_.Name + '|' + $_.NetworkCategory") && script.Contains("-join ';'"))
-                return Fail(string.Join(";", profiles.Select(r => r[0] + "|" + r[1])), 0);
-            return Fail("The term '" + script.Split(' ').FirstOrDefault() + "' is not recognized as the name of a cmdlet, function, script file, or operable program.", 1);
+                return Print(string.Join(";", profiles.Select(r => r[0] + "|" + r[1])), 0);
+            return Print("The term '" + script.Split(' ').FirstOrDefault() + "' is not recognized as the name of a cmdlet, function, script file, or operable program.", 1);
         }
 
         // -- whoami, ping, cmdkey, w32tm, ipconfig --
 
         private static int Whoami(string[] a)
         {
-            if (!Has(a, "/groups")) return Fail(Environment.MachineName.ToLowerInvariant() + "\\" + Environment.UserName, 0);
+            if (!Has(a, "/groups")) return Print(Environment.MachineName.ToLowerInvariant() + "\\" + Environment.UserName, 0);
             bool root = Environment.UserName == "root";
-            return Fail("\nGROUP INFORMATION\n-----------------\n\n"
+            return Print("\nGROUP INFORMATION\n-----------------\n\n"
                 + "Group Name                             Type             SID          Attributes\n"
                 + "====================================== ================ ============ ==================================================\n"
                 + "Everyone                               Well-known group S-1-1-0      Mandatory group, Enabled by default, Enabled group\n"
@@ -453,18 +453,18 @@ namespace WinHost
             }
             catch (Exception ex)
             {
-                return Fail("Ping request could not find host " + host + ". " + ex.Message, 1);
+                return Print("Ping request could not find host " + host + ". " + ex.Message, 1);
             }
         }
 
         private static int Cmdkey(string[] a)
         {
-            if (!Has(a, "/list")) return Fail("The command line parameters are incorrect.", 1);
+            if (!Has(a, "/list")) return Print("The command line parameters are incorrect.", 1);
             var text = new StringBuilder("\nCurrently stored credentials:\n\n");
             List<string[]> credentials = Machine.Rows("credentials.txt");
             if (credentials.Count == 0) text.AppendLine("* NONE *");
             foreach (string[] c in credentials) text.AppendLine("    Target: " + c[0] + "\n    Type: " + c[1] + "\n    User: " + c[2] + "\n");
-            return Fail(text.ToString(), 0);
+            return Print(text.ToString(), 0);
         }
 
         private static int W32tm(string[] a)
@@ -472,32 +472,32 @@ namespace WinHost
             bool running = Machine.IsRunning("W32Time");
             if (Has(a, "/config"))
             {
-                if (Has(a, "/update") && !running) return Fail(Time32Stopped, 1);
+                if (Has(a, "/update") && !running) return Print(Time32Stopped, 1);
                 string peers = Option(a, "/manualpeerlist:");
                 if (peers != null) Machine.SetSetting("w32tm.peers", peers);
-                return Fail(Done, 0);
+                return Print(Done, 0);
             }
-            if (!running) return Fail(Time32Stopped, 1);
+            if (!running) return Print(Time32Stopped, 1);
             string source = (Machine.Setting("w32tm.peers") ?? "time.windows.com").Split(',')[0];
             if (Has(a, "/resync"))
             {
                 Machine.SetSetting("w32tm.lastsync", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                return Fail("Sending resync command to local computer\n" + Done, 0);
+                return Print("Sending resync command to local computer\n" + Done, 0);
             }
             if (Has(a, "/query") && Has(a, "/status"))
             {
                 string last = Machine.Setting("w32tm.lastsync");
-                return Fail("Leap Indicator: " + (last == null ? "3(not synchronized)" : "0(no warning)") + "\nStratum: " + (last == null ? "0 (unspecified)" : "3 (secondary reference - syncd by (S)NTP)")
+                return Print("Leap Indicator: " + (last == null ? "3(not synchronized)" : "0(no warning)") + "\nStratum: " + (last == null ? "0 (unspecified)" : "3 (secondary reference - syncd by (S)NTP)")
                     + "\nPrecision: -23 (119.209ns per tick)\nLast Successful Sync Time: " + (last ?? "unspecified")
                     + "\nSource: " + (last == null ? "Local CMOS Clock" : source) + "\nPoll Interval: 10 (1024s)", 0);
             }
-            return Fail("The following error occurred: The parameter is incorrect. (0x80070057)", 1);
+            return Print("The following error occurred: The parameter is incorrect. (0x80070057)", 1);
         }
 
         private static int Ipconfig(string[] a)
         {
-            if (Has(a, "/flushdns")) return Fail("\nWindows IP Configuration\n\nSuccessfully flushed the DNS Resolver Cache.", 0);
-            return Fail("\nWindows IP Configuration\n", 0);
+            if (Has(a, "/flushdns")) return Print("\nWindows IP Configuration\n\nSuccessfully flushed the DNS Resolver Cache.", 0);
+            return Print("\nWindows IP Configuration\n", 0);
         }
     }
 }

@@ -74,21 +74,13 @@ namespace WinHost
 
         // -- registry --
 
-        /// <summary>Opens HKLM\path matching each key name without regard to case, as Windows does.</summary>
+        /// <summary>HKLM\path; Mono keeps key names without regard to case, as Windows does.</summary>
         public static RegistryKey OpenKey(string path, bool create)
         {
-            RegistryKey key = Registry.LocalMachine;
-            foreach (string part in path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string name = key.GetSubKeyNames().FirstOrDefault(n => string.Equals(n, part, StringComparison.OrdinalIgnoreCase)) ?? part;
-                RegistryKey next = create ? key.CreateSubKey(name) : key.OpenSubKey(name, true);
-                if (key != Registry.LocalMachine) key.Close();
-                if (next == null) return null;
-                key = next;
-            }
-            return key;
+            return create ? Registry.LocalMachine.CreateSubKey(path) : Registry.LocalMachine.OpenSubKey(path, true);
         }
 
+        /// <summary>Value names are matched without regard to case, as Windows does (Mono does not).</summary>
         public static int? ReadDword(string path, string name)
         {
             using (RegistryKey key = OpenKey(path, false))
