@@ -89,7 +89,7 @@ namespace ShareFix.Tests
         public void TimeSyncStartsTheStoppedTimeServiceFirst()
         {
             var log = new CollectingLog();
-            Assert.False(ProcessRunner.RunSystem("w32tm.exe", "/resync /force").Success);
+            Assert.False(Running("W32Time"));
 
             Services.SetStartMode("W32Time", "auto", log);
             Services.StartService("W32Time", log);
