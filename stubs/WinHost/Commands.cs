@@ -218,6 +218,8 @@ namespace WinHost
         private static int Netsh(string[] a)
         {
             Dictionary<string, string> p = Pairs(a);
+            Func<string, string, string> get = (key, fallback) => { string v; return p.TryGetValue(key, out v) ? v : fallback; };
+            string name = get("name", null);
             List<string[]> rules = Machine.Rows("firewall.txt");
             if (Starts(a, "advfirewall", "set", "allprofiles", "state") && a.Length > 4)
             {
@@ -226,7 +228,7 @@ namespace WinHost
             }
             if (Starts(a, "advfirewall", "firewall", "show", "rule"))
             {
-                List<string[]> found = rules.Where(r => Is(r[0], p.ContainsKey("name") ? p["name"] : null) || Is(p.ContainsKey("name") ? p["name"] : null, "all")).ToList();
+                List<string[]> found = rules.Where(r => Is(r[0], name) || Is(name, "all")).ToList();
                 if (found.Count == 0) return Print(NoRules, 1);
                 var text = new StringBuilder();
                 string[] labels = { "Rule Name", "Grouping", "Enabled", "Direction", "Action", "Protocol", "LocalPort", "RemoteIP", "Profiles" };
@@ -243,20 +245,19 @@ namespace WinHost
             }
             if (Starts(a, "advfirewall", "firewall", "add", "rule"))
             {
-                if (!p.ContainsKey("name") || !p.ContainsKey("dir") || !p.ContainsKey("action")) return Print("A specified value is not valid.", 1);
-                string[] rule = Rule(p["name"], string.Empty, Is(p.ContainsKey("enable") ? p["enable"] : "yes", "no") ? "No" : "Yes",
-                    p.ContainsKey("protocol") ? p["protocol"] : "Any", p.ContainsKey("localport") ? p["localport"] : "Any");
+                if (name == null || !p.ContainsKey("dir") || !p.ContainsKey("action")) return Print("A specified value is not valid.", 1);
+                string[] rule = Rule(name, string.Empty, Is(get("enable", "yes"), "no") ? "No" : "Yes", get("protocol", "Any"), get("localport", "Any"));
                 rule[3] = Is(p["dir"], "out") ? "Out" : "In";
                 rule[4] = Is(p["action"], "block") ? "Block" : "Allow";
-                rule[7] = p.ContainsKey("remoteip") ? p["remoteip"] : "Any";
-                rule[9] = p.ContainsKey("description") ? p["description"] : string.Empty;
+                rule[7] = get("remoteip", "Any");
+                rule[9] = get("description", string.Empty);
                 rules.Add(rule);
                 Machine.Save("firewall.txt", rules);
                 return Print("Ok.", 0);
             }
             if (Starts(a, "advfirewall", "firewall", "delete", "rule"))
             {
-                int removed = rules.RemoveAll(r => p.ContainsKey("name") && Is(r[0], p["name"]));
+                int removed = rules.RemoveAll(r => Is(r[0], name));
                 if (removed == 0) return Print(NoRules, 1);
                 Machine.Save("firewall.txt", rules);
                 return Print("\nDeleted " + removed + " rule(s).\nOk.", 0);
