@@ -283,6 +283,14 @@ namespace ShareFix.Controls
 			base.WndProc(ref m);
 		}
 
+		protected override void Select(bool directed, bool forward)
+		{
+			// Tab and arrow navigation select with directed set; their key-down went to the
+			// control that had focus before.
+			if (directed) _keyboardFocus = true;
+			base.Select(directed, forward);
+		}
+
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
 			base.OnMouseUp(e);
@@ -394,6 +402,7 @@ namespace ShareFix.Controls
 				if (h != null) h(this, e);
 			};
 			Controls.Add(_textBox);
+			LayoutTextBox();
 		}
 
 		public event EventHandler ValueChanged;
@@ -477,7 +486,7 @@ namespace ShareFix.Controls
 		private void LayoutTextBox()
 		{
 			// Setting Height in the constructor raises OnResize before _textBox is assigned, so
-			// the first call finds it null.
+			// the first call finds it null; the constructor calls it again once the box exists.
 			if (_textBox == null) return;
 			// For example, with Height 36 and a PreferredHeight of 19, reserved is min(max(18,
 			// 26), 22) = 22 and y is 7. At width 240 the box is 216 wide with a 12px inset on each

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -39,6 +40,19 @@ namespace ShareFix.Tests
                 }
                 Assert.Contains(Descendants(form.SharePage).OfType<ListView>().First().Items.Cast<ListViewItem>(), item => item.Text == "IPC$");
                 Assert.Equal(14, Descendants(form.ToolboxPage).OfType<Controls.ToolCard>().Count());
+
+                // Tab from one page button to the next shows the focus rectangle on the one it reaches.
+                Controls.ModernButton first = Descendants(form).OfType<Controls.ModernButton>().First(b => b.Text == "状态检查");
+                first.Focus();
+                Message tab = Message.Create(first.Handle, 0x0100, (IntPtr)Keys.Tab, IntPtr.Zero);
+                Assert.True(first.PreProcessMessage(ref tab));
+                Controls.ModernButton next = Descendants(form).OfType<Controls.ModernButton>().Single(b => b.Focused);
+                using (var bitmap = new Bitmap(next.Width, next.Height))
+                {
+                    next.DrawToBitmap(bitmap, new Rectangle(Point.Empty, next.Size));
+                    Assert.Contains(Enumerable.Range(8, next.Width - 16), x => bitmap.GetPixel(x, 5) != bitmap.GetPixel(x, 8));
+                }
+                using (var box = new Controls.RoundedTextBox()) Assert.Equal(12, box.InnerTextBox.Left);
             }
             finally
             {
