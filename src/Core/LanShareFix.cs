@@ -115,7 +115,10 @@ namespace ShareFix.Core
 			// For example, readOnly true gives "/grant:Everyone,READ" and false gives
 			// "/grant:Everyone,FULL".
 			string rights = "Everyone," + (readOnly ? "READ" : "FULL");
-			ProcessOutput created = ProcessRunner.Net("share \"" + shareName + "\"=\"" + folder + "\" /grant:" + rights, 20000);
+			// Backslashes before a closing quote escape it, so a trailing one, as in a drive root,
+			// is doubled.
+			string quoted = folder + new string('\\', folder.Length - folder.TrimEnd('\\').Length);
+			ProcessOutput created = ProcessRunner.Net("share \"" + shareName + "\"=\"" + quoted + "\" /grant:" + rights, 20000);
 			if (!created.Success)
 			{
 				log.Error("创建共享失败：" + Services.FirstLine(created.Combined));
@@ -153,7 +156,9 @@ namespace ShareFix.Core
 			// (OI)(CI) makes the grant inherit to files and subfolders, /T applies it to existing
 			// children, and /C keeps going past per-file errors. Failure is logged as a warning,
 			// not an error.
-			ProcessOutput output = ProcessRunner.RunSystem("icacls.exe", "\"" + folder + "\" /grant Everyone:(OI)(CI)R /T /C", 120000);
+			// A trailing backslash is doubled so that it does not escape the closing quote.
+			string quoted = folder + new string('\\', folder.Length - folder.TrimEnd('\\').Length);
+			ProcessOutput output = ProcessRunner.RunSystem("icacls.exe", "\"" + quoted + "\" /grant Everyone:(OI)(CI)R /T /C", 120000);
 			if (!output.Success)
 			{
 				log.Warn("设置目录权限未完全成功：" + Services.FirstLine(output.Combined));
@@ -309,6 +314,7 @@ namespace ShareFix.Core
 	{
 		private readonly RichTextBox _box;
 		private readonly object _sync = new object();
+		private Font _bold;
 
 		public bool WithTimestamp { get; set; } = true;
 
@@ -342,9 +348,14 @@ namespace ShareFix.Core
 				_box.SelectionStart = start;
 				_box.SelectionLength = 0;
 				_box.SelectionColor = ColorFor(level);
+				// Only a heading is bold, and one bold font serves every heading of this sink.
 				if (level == LogLevel.Head)
 				{
-					_box.SelectionFont = new Font(_box.Font, FontStyle.Bold);
+					_box.SelectionFont = _bold ?? (_bold = new Font(_box.Font, FontStyle.Bold));
+				}
+				else
+				{
+					_box.SelectionFont = _box.Font;
 				}
 				string stamp = WithTimestamp ? "[" + DateTime.Now.ToString("HH:mm:ss") + "] " : string.Empty;
 				_box.AppendText(stamp + text + Environment.NewLine);

@@ -219,8 +219,13 @@ namespace ShareFix.Core
                 return false;
             }
             string args = "printui.dll,PrintUIEntry /Xs /n \"" + printerName + "\" attributes -shared";
-            // The outcome is not read back, and the method returns true whatever rundll32 reports.
-            ProcessRunner.RunSystem("rundll32.exe", args, 30000);
+            // As with sharing, the outcome is decided by reading the share name back.
+            ProcessOutput o = ProcessRunner.RunSystem("rundll32.exe", args, 30000);
+            if (ShareName(printerName).Length > 0)
+            {
+                log.Error("取消打印机共享失败：" + Services.FirstLine(o.Combined));
+                return false;
+            }
             log.Change("已取消打印机共享：" + printerName);
             return true;
         }
@@ -243,10 +248,14 @@ namespace ShareFix.Core
             if (!o.Success)
                 log.Warn("连接返回：" + Services.FirstLine(o.Combined));
             string tail = unc.Substring(unc.LastIndexOf('\\') + 1);
+            // Only a connection counts: the path itself, or a name on the same host that holds the
+            // share name. A local printer whose name holds it is no connection.
+            string host = unc.Substring(0, unc.Length - tail.Length);
             foreach (PrinterEntry p in ListPrinters())
             {
-                if (string.Equals(p.Name, tail, StringComparison.OrdinalIgnoreCase) ||
-                    p.Name.IndexOf(tail, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (string.Equals(p.Name, unc, StringComparison.OrdinalIgnoreCase) ||
+                    (tail.Length > 0 && p.Name.StartsWith(host, StringComparison.OrdinalIgnoreCase) &&
+                     p.Name.IndexOf(tail, host.Length, StringComparison.OrdinalIgnoreCase) >= 0))
                 {
                     log.Change("已连接共享打印机 " + unc + "（本机名称：" + p.Name + "）");
                     return true;

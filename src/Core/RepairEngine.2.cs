@@ -140,6 +140,8 @@ namespace ShareFix.Core
 
             const string lanman = @"HKLM\SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters";
             AddReg(steps, "2 · 账号与访问策略（账号密码模式）", lanman, "AllowInsecureGuestAuth", 0, "禁止不安全的来宾登录");
+            AddReg(steps, "2 · 账号与访问策略（账号密码模式）",
+                @"HKLM\SOFTWARE\Policies\Microsoft\Windows\LanmanWorkstation", "AllowInsecureGuestAuth", 0, "策略层禁止来宾登录");
         }
 
         /// <summary>服务端侧的共享设置，和账户模式无关。</summary>
@@ -526,9 +528,11 @@ namespace ShareFix.Core
             }
 
             result.Success = result.Failed == 0;
+            // Only the sharing modes with file sharing on plan the SMB1 step.
+            bool smb1 = options.EnableSmb1 && options.FixFileSharing && options.Mode != RepairMode.Harden;
             if (result.Success)
             {
-                if (options.EnableSmb1)
+                if (smb1)
                     log.Success("修复完成，设置已写入。启用了 SMB1，这一项需要重启一次才完全生效。");
                 else
                     log.Success("修复完成，服务已重启、防火墙规则已生效，不需要重启电脑。");
@@ -537,8 +541,8 @@ namespace ShareFix.Core
             {
                 log.Warn("修复完成，但有 " + result.Failed + " 项未成功，请看上面的错误行。");
             }
-            // A reboot is flagged only for a real run with SMB1 enabled.
-            result.NeedsReboot = !options.DryRun && options.EnableSmb1;
+            // A reboot is flagged only for a real run that enabled SMB1.
+            result.NeedsReboot = !options.DryRun && smb1;
             // The log is persisted before result.Log is copied, so the "saved" line appears in
             // result.Log but not inside the written file.
             PersistLog(log, result, options);

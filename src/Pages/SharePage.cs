@@ -432,8 +432,12 @@ namespace ShareFix.Pages
             {
                 return;
             }
-            PrinterSupport.UnsharePrinter(p.Name, new CollectingLog());
-            _shell.SetStatus("已取消共享：" + p.Name);
+            bool ok = PrinterSupport.UnsharePrinter(p.Name, new CollectingLog());
+            _shell.SetStatus(ok ? "已取消共享：" + p.Name : "取消打印机共享失败");
+            if (!ok)
+            {
+                Dialogs.Info(FindForm(), "取消共享失败，请确认以管理员身份运行。", "提示");
+            }
             RefreshAll();
         }
 

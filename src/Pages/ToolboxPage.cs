@@ -381,19 +381,21 @@ namespace ShareFix.Pages
             CollectingLog log = new CollectingLog();
             try
             {
-                await System.Threading.Tasks.Task.Run(() =>
+                bool ok = await System.Threading.Tasks.Task.Run(() =>
                 {
                     // Each step is logged before it runs, so the log shows how far the reset got.
                     log.Change("重置 Winsock…");
-                    ProcessRunner.Netsh("winsock reset", 40000);
+                    bool done = ProcessRunner.Netsh("winsock reset", 40000).Success;
                     log.Change("重置 TCP/IP…");
-                    ProcessRunner.Netsh("int ip reset", 40000);
+                    done &= ProcessRunner.Netsh("int ip reset", 40000).Success;
                     log.Change("刷新 DNS 缓存…");
                     ProcessRunner.RunSystem("ipconfig.exe", "/flushdns", 20000);
-                    log.Success("重置完成，请重启电脑。");
+                    if (done) log.Success("重置完成，请重启电脑。");
+                    else log.Error("重置未成功，命令返回了错误。");
+                    return done;
                 });
                 Dialogs.Info(FindForm(), log.ToPlainText(), "提示");
-                _shell.SetStatus("网络栈已重置，请重启电脑");
+                _shell.SetStatus(ok ? "网络栈已重置，请重启电脑" : "网络栈重置未成功");
             }
             finally
             {

@@ -65,12 +65,15 @@ namespace ShareFix.Tests
         [Fact]
         public void AccountClassicRepairKeepsGuestOutAndAsksForPasswords()
         {
+            // Left by an earlier guest-free repair.
+            Reg.WriteInt(Reg.LsaWorkstationPolicy, "AllowInsecureGuestAuth", 1, null, new CollectingLog());
             Repair(new RepairOptions { Mode = RepairMode.AccountClassic, RemoveGuestNetworkDeny = true });
 
             Assert.Equal(0, Reg.ReadInt(Reg.Lsa, "forceguest"));
             Assert.Equal(3, Reg.ReadInt(Reg.LsaMsv, "LmCompatibilityLevel"));
             Assert.Equal(3, PolicyValue("LmCompatibilityLevel"));
             Assert.Equal(0, Reg.ReadInt(Reg.LsaWorkstation, "AllowInsecureGuestAuth"));
+            Assert.Equal(0, Reg.ReadInt(Reg.LsaWorkstationPolicy, "AllowInsecureGuestAuth"));
             Assert.True(AccountPolicy.GetUser("Guest").Disabled);
             // Only the guest-free mode lifts the network logon deny.
             Assert.True(SecurityPolicy.GetDenyNetworkLogon().GuestDenied);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using ShareFix.Core;
 using ShareFix.Pages;
@@ -27,6 +28,12 @@ namespace ShareFix.Tests
             Assert.True(ShareManager.DeleteShare("Docs", log));
             Assert.DoesNotContain(ShareManager.ListShares(), s => s.Name == "Docs");
             Assert.False(ShareManager.DeleteShare("Docs", log));
+
+            // A folder that ends in a backslash, as a drive root does.
+            string root = Directory.CreateDirectory(NewFolder() + "\\").FullName;
+            Assert.True(ShareManager.AddFolderShare("Root", root, true, log));
+            Assert.True(ShareManager.GrantEveryoneRead(root, log));
+            Assert.Equal(root, ShareManager.ListShares().Single(s => s.Name == "Root").Path);
         }
 
         [Fact]
@@ -75,6 +82,9 @@ namespace ShareFix.Tests
             Assert.Contains(PrinterSupport.ListPrinters(), p => p.Name == @"\\127.0.0.1\PDF");
 
             Assert.False(PrinterSupport.ConnectNetworkPrinter(@"\\otherpc\Laser", log));
+            // Neither a local name that holds the share name nor an empty share name is a connection.
+            Assert.False(PrinterSupport.ConnectNetworkPrinter(@"\\otherpc\PDF", log));
+            Assert.False(PrinterSupport.ConnectNetworkPrinter(@"\\otherpc\", log));
             Assert.False(PrinterSupport.ConnectNetworkPrinter("PDF", log));
             Assert.False(PrinterSupport.ConnectNetworkPrinter("\\\\127.0.0.1\\\"PDF", log));
             Assert.Equal(3, PrinterSupport.ListPrinters().Count);
