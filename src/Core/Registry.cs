@@ -49,9 +49,9 @@ namespace ShareFix.Core
             @"HKLM\SYSTEM\CurrentControlSet\Control\Lsa";
         public const string LsaMsv =
             @"HKLM\SYSTEM\CurrentControlSet\Control\Lsa\MSV1_0";
-        public const string LsaWorkstation =
+        public const string LanmanWorkstation =
             @"HKLM\SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters";
-        public const string LsaWorkstationPolicy =
+        public const string LanmanWorkstationPolicy =
             @"HKLM\SOFTWARE\Policies\Microsoft\Windows\LanmanWorkstation";
         public const string LanmanServer =
             @"HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters";

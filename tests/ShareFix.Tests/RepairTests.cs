@@ -66,14 +66,14 @@ namespace ShareFix.Tests
         public void AccountClassicRepairKeepsGuestOutAndAsksForPasswords()
         {
             // Left by an earlier guest-free repair.
-            Reg.WriteInt(Reg.LsaWorkstationPolicy, "AllowInsecureGuestAuth", 1, null, new CollectingLog());
+            Reg.WriteInt(Reg.LanmanWorkstationPolicy, "AllowInsecureGuestAuth", 1, null, new CollectingLog());
             Repair(new RepairOptions { Mode = RepairMode.AccountClassic, RemoveGuestNetworkDeny = true });
 
             Assert.Equal(0, Reg.ReadInt(Reg.Lsa, "forceguest"));
             Assert.Equal(3, Reg.ReadInt(Reg.LsaMsv, "LmCompatibilityLevel"));
             Assert.Equal(3, PolicyValue("LmCompatibilityLevel"));
-            Assert.Equal(0, Reg.ReadInt(Reg.LsaWorkstation, "AllowInsecureGuestAuth"));
-            Assert.Equal(0, Reg.ReadInt(Reg.LsaWorkstationPolicy, "AllowInsecureGuestAuth"));
+            Assert.Equal(0, Reg.ReadInt(Reg.LanmanWorkstation, "AllowInsecureGuestAuth"));
+            Assert.Equal(0, Reg.ReadInt(Reg.LanmanWorkstationPolicy, "AllowInsecureGuestAuth"));
             Assert.True(AccountPolicy.GetUser("Guest").Disabled);
             // Only the guest-free mode lifts the network logon deny.
             Assert.True(SecurityPolicy.GetDenyNetworkLogon().GuestDenied);
