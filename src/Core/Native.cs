@@ -32,7 +32,7 @@ namespace ShareFix.Core {
         /// Both caches are filled on first use and kept for the life of the process, including an
         /// Unknown or false result from a failed query.
         /// </summary>
-        private static bool? _isAdministrator;
+        private static bool? _isInAdministratorsGroup;
         private static IntegrityLevel? _integrity;
 
         public static IntegrityLevel Integrity {
@@ -104,7 +104,7 @@ namespace ShareFix.Core {
         public static bool IsInAdministratorsGroup {
             get {
                 // The first result is cached; a failed identity query is cached as false.
-                if (_isAdministrator.HasValue) return _isAdministrator.Value;
+                if (_isInAdministratorsGroup.HasValue) return _isInAdministratorsGroup.Value;
                 bool value = false;
                 try {
                     using (var identity = WindowsIdentity.GetCurrent()) {
@@ -115,7 +115,7 @@ namespace ShareFix.Core {
                     // 身份查询本身失败就按非管理员处理，绝不因此崩掉检测
                     value = false;
                 }
-                _isAdministrator = value;
+                _isInAdministratorsGroup = value;
                 return value;
             }
         }
