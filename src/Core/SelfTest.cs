@@ -175,7 +175,7 @@ namespace ShareFix.Core
             builder.AppendLine("策略库中读取到 " + before.Count + " 个注册表值");
             // Compare does its own export, so its counts can differ from "before" if the policy
             // changed between the two reads.
-            PolicyComparison mismatch = SecurityPolicy.Compare();
+            PolicyComparison comparison = SecurityPolicy.Compare();
             builder.AppendLine("--- 注册表 vs 策略库 ---");
             foreach (LsaValueSpec spec in SecurityPolicy.LsaValues)
             {
@@ -186,9 +186,9 @@ namespace ShareFix.Core
                     + (reg.HasValue ? reg.Value.ToString() : "(无)") + "，策略="
                     + (hasPolicy ? policyValue.ToString() : "(无)"));
             }
-            builder.AppendLine("比对结论：导出=" + mismatch.Exported + "，比对 " + mismatch.Compared
-                + " 项，不一致 " + mismatch.Mismatches.Count + " 项");
-            foreach (string s in mismatch.Mismatches)
+            builder.AppendLine("比对结论：导出=" + comparison.Exported + "，比对 " + comparison.Compared
+                + " 项，不一致 " + comparison.Mismatches.Count + " 项");
+            foreach (string s in comparison.Mismatches)
             {
                 builder.AppendLine("   !! " + s);
             }
