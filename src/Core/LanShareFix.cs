@@ -209,8 +209,7 @@ namespace ShareFix.Core
 
 		public bool ClientSmb1Effective
 		{
-			// A start mode of 4 is the service "disabled" start type.
-			get { return Smb1DriverPresent && ClientSmb1Start != 4; }
+			get { return Smb1DriverPresent && ClientSmb1Start != (int)ServiceStartMode.Disabled; }
 		}
 
 		public string ServerSmb1Text { get { return ServerSmb1Effective ? "已启用" : "未启用"; } }
@@ -264,7 +263,7 @@ namespace ShareFix.Core
 			}
 			// Only a disabled start mode is raised to manual, and other start modes are left
 			// alone. The return value reflects only the DISM step.
-			if (Services.GetStartMode("mrxsmb10") == 4)
+			if (Services.GetStartMode("mrxsmb10") == (int)ServiceStartMode.Disabled)
 			{
 				Services.SetStartMode("mrxsmb10", "manual", log);
 			}
