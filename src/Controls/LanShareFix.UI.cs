@@ -2,10 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Management;
 using System.Windows.Forms;
-
-using ShareFix.Core;
 
 namespace ShareFix.Controls
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Xml.Serialization;
-using Microsoft.Win32;
 
 namespace ShareFix.Core
 {

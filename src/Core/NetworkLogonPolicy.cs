@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.ServiceProcess;
-using Microsoft.Win32;
 
 namespace ShareFix.Core
 {

@@ -1,5 +1,3 @@
-using System.Management;
-
 namespace ShareFix.Core {
     internal sealed class PrinterEntry {
         public string Name { get; set; } = string.Empty;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.ServiceProcess;
 
 namespace ShareFix.Core
 {

@@ -1,6 +1,5 @@
 // Stand-in for System.Management (Mono throws NotImplementedException there): WQL over the
 // stand-in machine (see Machine.cs) for the classes ShareFix asks for.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

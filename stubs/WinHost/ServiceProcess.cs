@@ -1,6 +1,5 @@
 // Stand-in for System.ServiceProcess (Mono throws NotImplementedException there): the members
 // ShareFix calls, over the stand-in machine's services (see Machine.cs).
-using System;
 using System.Threading;
 using WinHost;
 
