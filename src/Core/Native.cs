@@ -168,7 +168,7 @@ namespace ShareFix.Core {
                 Process.Start(startInfo);
                 return true;
             } catch (Exception ex) {
-                ShareFix.Core.AppLog.Write("启动失败 " + fileName + ": " + ex.Message);
+                AppLog.Write("启动失败 " + fileName + ": " + ex.Message);
                 return false;
             }
         }

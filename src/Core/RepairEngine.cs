@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 
@@ -561,8 +562,8 @@ namespace ShareFix.Core
             if (options != null && options.DryRun) return;
             try
             {
-                System.IO.Directory.CreateDirectory(AppLog.LogDirectory);
-                var sb = new System.Text.StringBuilder();
+                Directory.CreateDirectory(AppLog.LogDirectory);
+                var sb = new StringBuilder();
                 sb.AppendLine("=== 局域网共享修复工具 · 修复日志 ===");
                 sb.AppendLine("时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 sb.AppendLine("主机：" + Environment.MachineName + "    用户：" + Environment.UserName);
@@ -580,12 +581,12 @@ namespace ShareFix.Core
                 // The stamp has one-second resolution, so two runs within the same second share a
                 // file name and the later run overwrites the earlier file.
                 string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                string file = System.IO.Path.Combine(AppLog.LogDirectory, "repair-" + stamp + ".log");
+                string file = Path.Combine(AppLog.LogDirectory, "repair-" + stamp + ".log");
                 // Both files are written as UTF-8 without a BOM.
-                System.IO.File.WriteAllText(file, content, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(file, content, new UTF8Encoding(false));
                 // latest-repair.log 永远指向最近一次，现场让用户直接找这个文件就行。
-                System.IO.File.WriteAllText(System.IO.Path.Combine(AppLog.LogDirectory, "latest-repair.log"),
-                    content, new System.Text.UTF8Encoding(false));
+                File.WriteAllText(Path.Combine(AppLog.LogDirectory, "latest-repair.log"),
+                    content, new UTF8Encoding(false));
                 // This line is added after both files are written, so neither file contains it.
                 log.Info("完整日志已保存：" + file);
             }
