@@ -9,8 +9,6 @@ namespace ShareFix.Tests
     /// <summary>Health check, the repair in each mode, dry run, restore and the policy rules they rest on.</summary>
     public class RepairTests : OnFreshMachine
     {
-        private const string Smb1 = @"HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters";
-
         private static RepairResult Repair(RepairOptions options)
         {
             RepairResult result = RepairEngine.Run(options, null);
@@ -93,7 +91,7 @@ namespace ShareFix.Tests
             Assert.Equal(1, Reg.ReadInt(Reg.Lsa, "restrictanonymous"));
             Assert.Equal(1, PolicyValue("restrictanonymous"));
             Assert.Equal(0, Reg.ReadInt(Reg.LanmanServer, "AutoShareWks"));
-            Assert.Equal(0, Reg.ReadInt(Smb1, "SMB1"));
+            Assert.Equal(0, Reg.ReadInt(Reg.LanmanServer, "SMB1"));
             Assert.False(SmbSettings.Read().ServerSmb1Effective);
             Assert.Equal(4, Services.GetStartMode("RemoteRegistry"));
             Assert.Equal(9, FirewallManager.CountShareRules());
@@ -137,7 +135,7 @@ namespace ShareFix.Tests
             Assert.Equal(1, Services.GetStartMode("NetBT"));
             Assert.Equal(0, FirewallManager.CountShareRules());
             Assert.True(AccountPolicy.GetUser("Guest").Disabled);
-            Assert.Null(Reg.ReadInt(Smb1, "SMB1"));
+            Assert.Null(Reg.ReadInt(Reg.LanmanServer, "SMB1"));
         }
 
         [Fact]
