@@ -199,10 +199,10 @@ namespace ShareFix.Controls
 			{
 				// The badge is 64px wide, ending 12px from the right edge.
 				Rectangle badgeRect = new Rectangle(Width - 76, 12, 64, 20);
-				using (GraphicsPath bp = Theme.RoundedRectangle(badgeRect, 8))
-				using (SolidBrush bb = new SolidBrush(Theme.Blend(Theme.Success, Color.White, 0.86f)))
+				using (GraphicsPath badgePath = Theme.RoundedRectangle(badgeRect, 8))
+				using (SolidBrush badgeBrush = new SolidBrush(Theme.Blend(Theme.Success, Color.White, 0.86f)))
 				{
-					g.FillPath(bb, bp);
+					g.FillPath(badgeBrush, badgePath);
 				}
 				TextRenderer.DrawText(g, Badge, Theme.UiFont(7.8f, FontStyle.Bold), badgeRect, Theme.Success, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 			}
