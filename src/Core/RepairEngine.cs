@@ -243,8 +243,8 @@ namespace ShareFix.Core
         {
             if (!options.FixPrinterSharing) return;
 
-            const string rpc = @"HKLM\SYSTEM\CurrentControlSet\Control\Print";
-            AddReg(steps, "5 · 打印机共享", rpc, "RpcAuthnLevelPrivacyEnabled", 0, "关闭打印 RPC 隐私验证（修复 0x0000011b）");
+            const string print = @"HKLM\SYSTEM\CurrentControlSet\Control\Print";
+            AddReg(steps, "5 · 打印机共享", print, "RpcAuthnLevelPrivacyEnabled", 0, "关闭打印 RPC 隐私验证（修复 0x0000011b）");
 
             const string pap = @"HKLM\SOFTWARE\Policies\Microsoft\Windows NT\Printers\PointAndPrint";
             AddReg(steps, "5 · 打印机共享", pap, "RestrictDriverInstallationToAdministrators", 0, "允许普通用户安装共享打印机驱动");
